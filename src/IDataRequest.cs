@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace WebService
+{
+    public interface IDataRequest
+    {
+        string GetCategory();
+        string GetCommand();
+
+        Dictionary<string, object> GetParameteres(string sessionID);
+    }
+}
