@@ -245,7 +245,7 @@ namespace WebService
 			}
 		}
 
-		public DataSet Execute(string database, string command, object args)
+		public DataSet Execute(string database, string command, object args = null)
 		{
 			var parameters = new Dictionary<string, string>();
 

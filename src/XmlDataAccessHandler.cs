@@ -25,7 +25,8 @@ namespace WebService
                 Misc.AppendDataSet(ds, rs);
             }
 
-            bool isV2 = ConvertSafe.ToBoolean(context.Request.Headers["Protocol_V2"]);
+            // fastcgi-mono-server4 hands the Protocol_V2 header on as Protocol-V2.
+            bool isV2 = ConvertSafe.ToBoolean(context.Request.Headers["Protocol_V2"] ?? context.Request.Headers["Protocol-V2"]);
 
             if (isV2)
             {

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Configuration;
+using LinqToDB;
 using LinqToDB.Data;
 using DataModels;
 namespace WebService.Workers

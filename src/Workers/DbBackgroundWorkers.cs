@@ -11,6 +11,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Configuration;
 using DataModels;
+using LinqToDB;
 using LinqToDB.Data;
 namespace WebService.Workers
 {

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Web.Configuration;
+using LinqToDB;
 using LinqToDB.Data;
 
 namespace WebService.Workers.Tasks

@@ -23,7 +23,7 @@ namespace WebService.Workers.Tasks
 
         public override void Run()
         {
-            var IsDevelopment = HostingEnvironment.IsDevelopmentEnvironment;
+            var IsDevelopment = (bool?)typeof(HostingEnvironment).GetProperty("IsDevelopmentEnvironment")?.GetValue(null) ?? false;
             if (IsDevelopment) { return;  }
 
             // Do not execute unless 1.5 min's have passed since last execute.
