@@ -1,0 +1,2 @@
+INSERT INTO BackgroundWorkerErrors (Seq, BackgroundWorkerKey, BackgroundWorkerFileName, BackgroundWorkerTypeName, BackgroundWorkerParams, Message)
+VALUES (@Seq, @BackgroundWorkerKey, @BackgroundWorkerFileName, @BackgroundWorkerTypeName, @BackgroundWorkerParams, @message);

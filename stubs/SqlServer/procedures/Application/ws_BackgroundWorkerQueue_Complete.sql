@@ -1,0 +1,1 @@
+UPDATE BackgroundWorkerQueue SET Status = @status, ModifiedOn = CURRENT_TIMESTAMP WHERE Seq = @Seq;

@@ -1,0 +1,1 @@
+SELECT DataProc, Params, Method, LogResponse FROM API_Route WHERE Path = @Path;

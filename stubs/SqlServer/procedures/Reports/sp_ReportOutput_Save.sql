@@ -1,0 +1,2 @@
+INSERT INTO ReportOutput (Seq, ReportID, ReportName, ReportParams, ReportType, FileData, Extension)
+VALUES (@Seq, @ReportID, @ReportName, @ReportParams, @ReportType, @fileData, @extension);

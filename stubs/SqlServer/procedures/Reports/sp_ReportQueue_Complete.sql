@@ -1,0 +1,1 @@
+UPDATE ReportQueue SET Status = @status, ModifiedOn = CURRENT_TIMESTAMP WHERE Seq = @seq;
