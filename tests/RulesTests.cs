@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using ServerShared.DataAccess;
 using WebService;
 using WebService.RateLimiting;
+using WebService.Workers;
 using Xunit;
 
 // The rules the jobs rest on that need no database.
@@ -143,5 +145,26 @@ public class RulesTests
 		Assert.True(limiter.IsRateLimitExceeded("a"));
 		Assert.False(limiter.IsRateLimitExceeded("b"));
 		Assert.Equal(60, new RateLimitConfig("x", null).MaxRequests);
+	}
+
+	[Fact]
+	public void FileManagerQueuesOnlyChangedFilesWhoseContentHoldsTheHash()
+	{
+		var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll");
+		var content = new byte[] { 1, 2, 3 };
+		int fetched = 0;
+		Func<byte[], byte[]> fetch = c => { fetched++; return c; };
+
+		FileManager.UpdateFile(content, path, 3, content.GetMd5Hash().ToLower(), fetch);
+		Assert.True(Startup.Updates.TryDequeue(out WorkItem update));
+		update.Run();
+		Assert.Equal(content, File.ReadAllBytes(path));
+
+		FileManager.UpdateFile(content, path, 3, content.GetMd5Hash(), fetch);
+		Assert.Equal(1, fetched);
+		FileManager.UpdateFile(new byte[] { 9 }, path, 1, "0x00000000000000000000000000000000", fetch);
+		Assert.Equal(2, fetched);
+		Assert.False(Startup.Updates.Any());
+		Assert.Equal(content, File.ReadAllBytes(path));
 	}
 }

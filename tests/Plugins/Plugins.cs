@@ -11,7 +11,7 @@ using ServerShared.DataAccess;
 
 namespace TestPlugins
 {
-	public class RouteCount : StoredProcedure
+	public class ws_RouteCount : StoredProcedure
 	{
 		public string Prefix;
 		public int Add = 100;
