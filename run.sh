@@ -10,8 +10,8 @@ DB_PORT=14330
 mkdir -p "$RUN"
 
 setup() {
-    if ! command -v mono mcs sn fastcgi-mono-server4 nginx > /dev/null; then
-        apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete mono-fastcgi-server4 nginx
+    if ! command -v mono mcs sn fastcgi-mono-server4 nginx curl > /dev/null; then
+        apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete mono-fastcgi-server4 nginx curl
     fi
     dotnet build tests/Tests.csproj -nologo -v q
     dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q
