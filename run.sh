@@ -10,7 +10,7 @@ DB_PORT=14330
 mkdir -p "$RUN"
 
 setup() {
-    if ! command -v mono mcs sn fastcgi-mono-server4 nginx curl > /dev/null; then
+    if [ "$(command -v mono mcs sn fastcgi-mono-server4 nginx curl | wc -l)" -lt 6 ]; then
         apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete mono-fastcgi-server4 nginx curl
     fi
     dotnet build tests/Tests.csproj -nologo -v q
