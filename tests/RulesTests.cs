@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ServerShared.DataAccess;
 using WebService;
 using WebService.RateLimiting;
 using WebService.Workers;
+using WebService.Workers.Tasks;
 using Xunit;
 
 // The rules the jobs rest on that need no database.
@@ -166,5 +168,25 @@ public class RulesTests
 		Assert.Equal(2, fetched);
 		Assert.False(Startup.Updates.Any());
 		Assert.Equal(content, File.ReadAllBytes(path));
+	}
+
+	[Fact]
+	public void RunUpdatesDrainsOnAnotherThreadWhileAnEarlierDrainsThreadLives()
+	{
+		var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+		using (var earlierDone = new ManualResetEventSlim())
+		using (var testDone = new ManualResetEventSlim())
+		{
+			var earlier = new Thread(() => { Startup.RunUpdates(CancellationToken.None); earlierDone.Set(); testDone.Wait(); });
+			earlier.Start();
+			earlierDone.Wait();
+			Startup.Updates.Enqueue(new UpdateFile(path, new byte[] { 4, 5 }));
+			var later = new Thread(() => Startup.RunUpdates(CancellationToken.None));
+			later.Start();
+			later.Join();
+			testDone.Set();
+			earlier.Join();
+		}
+		Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(path));
 	}
 }

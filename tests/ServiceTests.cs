@@ -52,11 +52,11 @@ public class ServiceFixture : IDisposable
 		RunScript("web");
 	}
 
-	static void AddFile(int id, string path, byte[] content, string hash)
+	internal static void AddFile(int id, string path, byte[] content, string hash, string modifiedOn = "2030-01-01 00:00:00")
 	{
 		StandIn.Sql("INSERT INTO [Application]..FileSystem_Entity (EntityID, Type, Name, Hash, Size, Path) VALUES (@p0, 'file', @p1, @p2, @p3, @p4); " +
-			"INSERT INTO [Application]..FileSystem_EntityContent (EntityID, Data, ModifiedOn) VALUES (@p0, @p5, '2030-01-01 00:00:00')",
-			id, Path.GetFileName(path.Replace('\\', '/')), hash, content.Length, path, Convert.ToBase64String(content));
+			"INSERT INTO [Application]..FileSystem_EntityContent (EntityID, Data, ModifiedOn) VALUES (@p0, @p5, @p6)",
+			id, Path.GetFileName(path.Replace('\\', '/')), hash, content.Length, path, Convert.ToBase64String(content), modifiedOn);
 	}
 
 	static void RunScript(string command)
@@ -200,6 +200,18 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 		var log = WaitFor(() => File.ReadAllText(Directory.GetFiles(ServiceFixture.App, "Log_*.txt").Single()), text => text.Contains("bad.txt"));
 		Assert.Contains("UPDATE CANCELED", log);
 		Assert.False(File.Exists(Path.Combine(ServiceFixture.App, "TestFiles", "bad.txt")));
+	}
+
+	[Fact]
+	public void FilesAddedWhileTheServiceRunsAreWrittenAtTheNextPass()
+	{
+		Assert.True(WaitFor(() => File.Exists(Path.Combine(ServiceFixture.App, "TestFiles", "hello.txt")) && File.Exists(Path.Combine(ServiceFixture.App, "bin/Reports/TestReports.dll")), done => done));
+		var later = Encoding.UTF8.GetBytes("added while running");
+		ServiceFixture.AddFile(1004, "WebService\\TestFiles\\later.txt", later, later.GetMd5Hash(), "2030-01-02 00:00:00");
+		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('Reports', 'LaterReports.dll', @p0, @p1, @p2, '2030-01-02 00:00:00')", later.GetMd5Hash(), later.Length, Convert.ToBase64String(later));
+		string[] written = { Path.Combine(ServiceFixture.App, "TestFiles", "later.txt"), Path.Combine(ServiceFixture.App, "bin/Reports/LaterReports.dll") };
+		Assert.True(WaitFor(() => written.All(File.Exists), done => done, 150));
+		Assert.All(written, file => Assert.Equal(later, File.ReadAllBytes(file)));
 	}
 
 	[Fact]

@@ -68,19 +68,26 @@ namespace WebService.Workers
         public static Task RunUpdates(CancellationToken cancellationToken)
         {
             int processId = Process.GetCurrentProcess().Id;
-            using (Mutex mtx = new Mutex(true, typeof(Startup).FullName + ".RunUpdates." + processId))
+            using (Mutex mtx = new Mutex(false, typeof(Startup).FullName + ".RunUpdates." + processId))
             {
                 // With a zero timeout, this returns false at once when another thread owns the
                 // mutex, and the call ends without draining.
                 if (!mtx.WaitOne(TimeSpan.Zero, true)) return Task.FromResult(0);
-                // only one of these is allowed to run at a time
-                Debug.WriteLine("RunUpdates");
-                while (Updates.Any())
+                try
                 {
-                    if (Updates.TryDequeue(out WorkItem task))
+                    // only one of these is allowed to run at a time
+                    Debug.WriteLine("RunUpdates");
+                    while (Updates.Any())
                     {
-                        task.Run();
+                        if (Updates.TryDequeue(out WorkItem task))
+                        {
+                            task.Run();
+                        }
                     }
+                }
+                finally
+                {
+                    mtx.ReleaseMutex();
                 }
             }
             return Task.FromResult(0);

@@ -42,26 +42,33 @@ namespace WebService.Workers.Tasks
 
         private void RunActual()
         {
-            using (var mutex = new Mutex(true, typeof(UpdateReports).FullName))
+            using (var mutex = new Mutex(false, typeof(UpdateReports).FullName))
             {
                 // Make sure no one else runs this task while we are running it!
                 if (mutex.WaitOne(TimeSpan.Zero, true) == false) return;
 
-                // Check Database for version.
-                DateTime modifiedOn = DBReports.GetLatestModifiedOn();
-                if (LastVersionModifiedOn >= modifiedOn) return;
-
-                // Get Files
-                var serverHashes = DBReports.GetFiles();
-
-                // Update Files
-                foreach (DBFileInfo file in serverHashes)
+                try
                 {
-                    var localPath = GetLocalPath(file);
-                    FileManager.UpdateFile(file, localPath, file.Size, file.Hash, (f) => DBReports.GetFileContent(f));
-                }
+                    // Check Database for version.
+                    DateTime modifiedOn = DBReports.GetLatestModifiedOn();
+                    if (LastVersionModifiedOn >= modifiedOn) return;
 
-                LastVersionModifiedOn = modifiedOn;
+                    // Get Files
+                    var serverHashes = DBReports.GetFiles();
+
+                    // Update Files
+                    foreach (DBFileInfo file in serverHashes)
+                    {
+                        var localPath = GetLocalPath(file);
+                        FileManager.UpdateFile(file, localPath, file.Size, file.Hash, (f) => DBReports.GetFileContent(f));
+                    }
+
+                    LastVersionModifiedOn = modifiedOn;
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
         }
 

@@ -47,30 +47,37 @@ namespace WebService.Workers.Tasks
 
         private void RunActual()
         {
-            using (var mutex = new Mutex(true, typeof(UpdateStoredProcedures).FullName))
+            using (var mutex = new Mutex(false, typeof(UpdateStoredProcedures).FullName))
             {
                 // Make sure no one else runs this task while we are running it!
                 if (mutex.WaitOne(TimeSpan.Zero, true) == false) return;
 
-                // Check Database for version.
-                DateTime modifiedOn = DBFileSystem.GetLatestModifiedOn("StoredProcedures");
-                modifiedOn = Convert.ToDateTime(modifiedOn.ToString("yyyy-MM-dd HH:mm:ss"));
-
-                if (LastVersionModifiedOn >= modifiedOn) return;
-
-                // Get Files
-                var modifiedFiles = DBFileSystem.GetFiles("StoredProcedures");
-                var modifiedFilesApplication = DBFileSystem.GetFiles("Applications\\%\\Stored Procedures\\%.dll");
-                var modifiedFilesAll = Enumerable.Concat(modifiedFiles, modifiedFilesApplication).ToList();
-
-                // Update Files
-                foreach (DataModels.Application_FileSystem_Entity file in modifiedFilesAll)
+                try
                 {
-                    var localPath = GetLocalPath(file);
-                    FileManager.UpdateFile(file, localPath, file.Size.GetValueOrDefault(), file.Hash, (f) => DBFileSystem.GetFileContent(f));
-                }
+                    // Check Database for version.
+                    DateTime modifiedOn = DBFileSystem.GetLatestModifiedOn("StoredProcedures");
+                    modifiedOn = Convert.ToDateTime(modifiedOn.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                LastVersionModifiedOn = Convert.ToDateTime(modifiedOn.ToString("yyyy-MM-dd HH:mm:ss"));               
+                    if (LastVersionModifiedOn >= modifiedOn) return;
+
+                    // Get Files
+                    var modifiedFiles = DBFileSystem.GetFiles("StoredProcedures");
+                    var modifiedFilesApplication = DBFileSystem.GetFiles("Applications\\%\\Stored Procedures\\%.dll");
+                    var modifiedFilesAll = Enumerable.Concat(modifiedFiles, modifiedFilesApplication).ToList();
+
+                    // Update Files
+                    foreach (DataModels.Application_FileSystem_Entity file in modifiedFilesAll)
+                    {
+                        var localPath = GetLocalPath(file);
+                        FileManager.UpdateFile(file, localPath, file.Size.GetValueOrDefault(), file.Hash, (f) => DBFileSystem.GetFileContent(f));
+                    }
+
+                    LastVersionModifiedOn = Convert.ToDateTime(modifiedOn.ToString("yyyy-MM-dd HH:mm:ss"));               
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
         }
 

@@ -49,27 +49,34 @@ namespace WebService.Workers.Tasks
         {
             try
             {
-                using (var mutex = new Mutex(true, typeof(UpdateWebService).FullName))
+                using (var mutex = new Mutex(false, typeof(UpdateWebService).FullName))
                 {
                     // Make sure no one else runs this task while we are running it!
                     if (mutex.WaitOne(TimeSpan.Zero, true) == false) return;
 
-                    // Check Database for version.
-                    DateTime modifiedOn = DBFileSystem.GetLatestModifiedOn("WebService");
-                    if (LastVersionModifiedOn >= modifiedOn) return;
-
-                    // Get Files
-                    var serverHashes = DBFileSystem.GetFiles("WebService");
-                    
-                    // Update Files
-                    foreach (DataModels.Application_FileSystem_Entity file in serverHashes)
+                    try
                     {
-                        var localPath = GetLocalPath(file);
+                        // Check Database for version.
+                        DateTime modifiedOn = DBFileSystem.GetLatestModifiedOn("WebService");
+                        if (LastVersionModifiedOn >= modifiedOn) return;
 
-                        FileManager.UpdateFile(file, localPath, file.Size.GetValueOrDefault(), file.Hash, (f) => DBFileSystem.GetFileContent(f));
+                        // Get Files
+                        var serverHashes = DBFileSystem.GetFiles("WebService");
+                    
+                        // Update Files
+                        foreach (DataModels.Application_FileSystem_Entity file in serverHashes)
+                        {
+                            var localPath = GetLocalPath(file);
+
+                            FileManager.UpdateFile(file, localPath, file.Size.GetValueOrDefault(), file.Hash, (f) => DBFileSystem.GetFileContent(f));
+                        }
+
+                        LastVersionModifiedOn = modifiedOn;
                     }
-
-                    LastVersionModifiedOn = modifiedOn;
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
                 }
             }
             catch (Exception ex)
