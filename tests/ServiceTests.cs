@@ -207,8 +207,8 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 	{
 		Assert.True(WaitFor(() => File.Exists(Path.Combine(ServiceFixture.App, "TestFiles", "hello.txt")) && File.Exists(Path.Combine(ServiceFixture.App, "bin/Reports/TestReports.dll")), done => done));
 		var later = Encoding.UTF8.GetBytes("added while running");
-		ServiceFixture.AddFile(1004, "WebService\\TestFiles\\later.txt", later, later.GetMd5Hash(), "2030-01-02 00:00:00");
-		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('Reports', 'LaterReports.dll', @p0, @p1, @p2, '2030-01-02 00:00:00')", later.GetMd5Hash(), later.Length, Convert.ToBase64String(later));
+		ServiceFixture.AddFile(1004, "WebService\\TestFiles\\later.txt", later, later.GetMd5Hash(), "2040-01-01 00:00:00");
+		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('Reports', 'LaterReports.dll', @p0, @p1, @p2, '2040-01-01 00:00:00')", later.GetMd5Hash(), later.Length, Convert.ToBase64String(later));
 		string[] written = { Path.Combine(ServiceFixture.App, "TestFiles", "later.txt"), Path.Combine(ServiceFixture.App, "bin/Reports/LaterReports.dll") };
 		Assert.True(WaitFor(() => written.All(File.Exists), done => done, 150));
 		Assert.All(written, file => Assert.Equal(later, File.ReadAllBytes(file)));
