@@ -102,7 +102,8 @@ public class DatabaseTests
 		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('db', 'db-test.dll', '0x1', 3, @p0, '2031-01-02 03:04:05')", Convert.ToBase64String(new byte[] { 1, 2, 3 }));
 		StandIn.Sql("INSERT INTO [Application]..FileSystem_Entity (EntityID, Type, Name, Path) VALUES (9001, 'file', 'a.dll', 'Applications\\App\\Stored Procedures\\a.dll'), (9002, 'folder', 'b', 'Applications\\App\\Stored Procedures\\b.dll'), (9003, 'file', 'c.txt', 'Applications\\App\\Stored Procedures\\c.txt')");
 
-		Assert.Equal(new DateTime(2031, 1, 2, 3, 4, 5), DBReports.GetLatestModifiedOn());
+		// ServiceTests may have added a newer row.
+		Assert.Equal(Convert.ToDateTime(StandIn.Sql("SELECT MAX(ModifiedOn) FROM [Application]..ReportInstaller").Rows[0][0]), DBReports.GetLatestModifiedOn());
 		var file = DBReports.GetFiles().Single(f => f.Name == "db-test.dll");
 		Assert.Equal(3, file.Size);
 		Assert.Equal(new byte[] { 1, 2, 3 }, DBReports.GetFileContent(file));
