@@ -45,7 +45,7 @@ public class ServiceFixture : IDisposable
 		AddFile(1001, "WebService\\TestFiles\\hello.txt", hello, hello.GetMd5Hash());
 		AddFile(1002, "WebService\\TestFiles\\bad.txt", hello, "0x00000000000000000000000000000000");
 		AddFile(1003, "StoredProcedures\\SyncedProcs.dll", Plugins, Plugins.GetMd5Hash());
-		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('Reports', 'TestReports.dll', @p0, @p1, @p2, '2030-01-01 00:00:00')", Plugins.GetMd5Hash(), Plugins.Length, Convert.ToBase64String(Plugins));
+		AddReport("TestReports.dll", Plugins);
 		StandIn.Sql("INSERT INTO [Application]..BackgroundWorkerFile (FileName, FileHash, FileSize, FileData, ModifiedOn) VALUES ('TestWorkers.dll', @p0, @p1, @p2, '2030-01-01 00:00:00')", Plugins.GetMd5Hash(), Plugins.Length, Convert.ToBase64String(Plugins));
 		StandIn.Sql("INSERT INTO Reports..L_Reports (ID, ProgID, HighAvailability) VALUES (@p0, 'HighlyAvailable.dll, A.B', 1), (@p1, 'NotHighlyAvailable.dll, A.B', 0)", Guid.NewGuid(), Guid.NewGuid());
 
@@ -57,6 +57,12 @@ public class ServiceFixture : IDisposable
 		StandIn.Sql("INSERT INTO [Application]..FileSystem_Entity (EntityID, Type, Name, Hash, Size, Path) VALUES (@p0, 'file', @p1, @p2, @p3, @p4); " +
 			"INSERT INTO [Application]..FileSystem_EntityContent (EntityID, Data, ModifiedOn) VALUES (@p0, @p5, @p6)",
 			id, Path.GetFileName(path.Replace('\\', '/')), hash, content.Length, path, Convert.ToBase64String(content), modifiedOn);
+	}
+
+	internal static void AddReport(string name, byte[] content, string modifiedOn = "2030-01-01 00:00:00")
+	{
+		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('Reports', @p0, @p1, @p2, @p3, @p4)",
+			name, content.GetMd5Hash(), content.Length, Convert.ToBase64String(content), modifiedOn);
 	}
 
 	static void RunScript(string command)
@@ -208,7 +214,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 		Assert.True(WaitFor(() => File.Exists(Path.Combine(ServiceFixture.App, "TestFiles", "hello.txt")) && File.Exists(Path.Combine(ServiceFixture.App, "bin/Reports/TestReports.dll")), done => done));
 		var later = Encoding.UTF8.GetBytes("added while running");
 		ServiceFixture.AddFile(1004, "WebService\\TestFiles\\later.txt", later, later.GetMd5Hash(), "2040-01-01 00:00:00");
-		StandIn.Sql("INSERT INTO [Application]..ReportInstaller (Path, Name, Hash, Size, Data, ModifiedOn) VALUES ('Reports', 'LaterReports.dll', @p0, @p1, @p2, '2040-01-01 00:00:00')", later.GetMd5Hash(), later.Length, Convert.ToBase64String(later));
+		ServiceFixture.AddReport("LaterReports.dll", later, "2040-01-01 00:00:00");
 		string[] written = { Path.Combine(ServiceFixture.App, "TestFiles", "later.txt"), Path.Combine(ServiceFixture.App, "bin/Reports/LaterReports.dll") };
 		Assert.True(WaitFor(() => written.All(File.Exists), done => done, 150));
 		Assert.All(written, file => Assert.Equal(later, File.ReadAllBytes(file)));
