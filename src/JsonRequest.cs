@@ -39,9 +39,9 @@ namespace WebService
                 }
             }
 
-            if (procedureName.StartsWith("ws_") && !parameterValues.ContainsKey("SessionID"))
+            if (procedureName.StartsWith("ws_"))
             {
-                parameterValues.Add("SessionID", sessionID);
+                parameterValues["SessionID"] = sessionID;
             }
 
             return parameterValues;

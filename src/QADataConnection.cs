@@ -239,7 +239,7 @@ namespace WebService
 				else if (parameter_value is byte[])
 					cmd.Parameters.Add("@" + parameter_name, SqlDbType.VarBinary).Value = parameter_value;
 				else if (parameter_value == null)
-					cmd.Parameters.Add("@" + parameter_name, SqlDbType.UniqueIdentifier).Value = parameter_value;
+					cmd.Parameters.Add("@" + parameter_name, SqlDbType.UniqueIdentifier).Value = DBNull.Value;
 				else
 					cmd.Parameters.Add("@" + parameter_name, SqlDbType.NVarChar).Value = parameter_value;
 			}

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace WebService {
@@ -43,8 +45,30 @@ namespace WebService {
         {
             using (var ms = new MemoryStream(binary))
             {
-                BinaryFormatter bf = new BinaryFormatter();
+                // Table values come from clients: only a T, and the Version that a DataTable writes
+                // beside itself, are read, and any other type in the data is refused.
+                BinaryFormatter bf = new BinaryFormatter { Binder = new OnlyTypesBinder(typeof(T), typeof(Version)) };
                 return bf.Deserialize(ms) as T;
+            }
+        }
+
+        private class OnlyTypesBinder : SerializationBinder
+        {
+            private readonly Type[] types;
+
+            public OnlyTypesBinder(params Type[] types)
+            {
+                this.types = types;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in types)
+                {
+                    if (type.FullName == typeName) return type;
+                }
+
+                throw new SerializationException("Type " + typeName + " is not read here.");
             }
         }
     }

@@ -127,7 +127,11 @@ namespace WebService {
                         value = null;
                     }
 
-                    if (parameter.IsTable) {
+                    if (value == null)
+                    {
+                        parameterValues.Add(name, null);
+                    }
+                    else if (parameter.IsTable) {
                         var dataTable = Serializer.FromBinary<DataTable>(Convert.FromBase64String(value));
                         parameterValues.Add(name, dataTable);
 
@@ -143,9 +147,9 @@ namespace WebService {
                     }
                 }
 
-                if (procedureName.StartsWith("ws_") && !parameterValues.ContainsKey("SessionID"))
+                if (procedureName.StartsWith("ws_"))
                 {
-                    parameterValues.Add("SessionID", sessionID);
+                    parameterValues["SessionID"] = sessionID;
                 }
 
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
 using ServerShared.DataAccess;
 using WebService;
@@ -69,7 +70,7 @@ public class RulesTests
 		table.Columns.Add("Id", typeof(int));
 		table.Rows.Add(3);
 		var requests = new RequestCollection();
-		requests.Add("Application", "ws_Save", new Dictionary<string, object> { { "Text", "x<&>'" }, { "Nothing", null }, { "Bytes", new byte[] { 1, 2, 3 } }, { "Items", table }, { "Amount", 1.5m }, { "Flag", true } });
+		requests.Add("Application", "ws_Save", new Dictionary<string, object> { { "Text", "x<&>'" }, { "Nothing", null }, { "Bytes", new byte[] { 1, 2, 3 } }, { "Items", table }, { "Amount", 1.5m }, { "Flag", true }, { "SessionID", "CLIENT" } });
 		requests.Add("Reports", "rep_Run", new { Id = 5 });
 
 		var parsed = XmlRequestCollection.FromXml(requests.ToXml());
@@ -88,6 +89,11 @@ public class RulesTests
 		var second = parsed[1].GetParameteres("S1");
 		Assert.Equal("5", second["Id"]);
 		Assert.False(second.ContainsKey("SessionID"));
+
+		var nulls = XmlRequestCollection.FromXml("<Requests><Request><Parameters><Item Name=\"Data\" Type=\"Byte[]\" IsNull=\"true\" />" +
+			"<Item Name=\"Items\" Type=\"DataTable\" IsNull=\"true\" IsTable=\"true\" /></Parameters></Request></Requests>")[0].GetParameteres("S1");
+		Assert.Null(nulls["Data"]);
+		Assert.Null(nulls["Items"]);
 	}
 
 	[Fact]
@@ -116,6 +122,10 @@ public class RulesTests
 		Assert.Equal(4, ((DataTable)parameters["Table"]).Rows[0]["Id"]);
 		Assert.Equal("text", parameters["BadName"]);
 		Assert.False(parameters.ContainsKey("SessionID"));
+
+		// A table value holding anything but a DataTable is refused, not built.
+		request.Parameters = new Dictionary<string, string> { { "Table", "### table ###" + Convert.ToBase64String(Serializer.ToBinary(new List<string> { "x" })) } };
+		Assert.Throws<SerializationException>(() => request.GetParameteres("S1"));
 	}
 
 	[Fact]
@@ -136,6 +146,25 @@ public class RulesTests
 		var plain = new DataSet();
 		Misc.AppendDataSet(plain, Make("X", "Y"));
 		Assert.Equal(new[] { "Table", "Table1" }, plain.Tables.Cast<DataTable>().Select(t => t.TableName));
+	}
+
+	[Fact]
+	public void CustomJsonWriterWritesALocalDateInUtc()
+	{
+		var saved = Environment.GetEnvironmentVariable("TZ");
+		var text = new StringWriter();
+		try
+		{
+			Environment.SetEnvironmentVariable("TZ", "Asia/Ho_Chi_Minh");
+			TimeZoneInfo.ClearCachedData();
+			new CustomJsonWriter(text).WriteDateValue(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Local));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("TZ", saved);
+			TimeZoneInfo.ClearCachedData();
+		}
+		Assert.Equal("\"2026-01-01T20:04:05.000Z\"", text.ToString());
 	}
 
 	[Fact]

@@ -178,7 +178,7 @@ namespace WebService
 			WriteSeparatorIfNeeded();
 
 			_writer.Write('"');
-			_writer.Write(value.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+			_writer.Write(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
 			_writer.Write('"');
 			_separatorRequired = true;
 		}
@@ -217,8 +217,9 @@ namespace WebService
 
 		private void EscapeString(string value, TextWriter writer)
 		{
-			// Only quote, backslash, newline, carriage return and tab are replaced, and every
-			// other character is written unchanged. A null value throws once the foreach starts.
+			// Quote, backslash, newline, carriage return and tab are replaced, other control
+			// characters become \u escapes, and every other character is written unchanged. A
+			// null value throws once the foreach starts.
 			foreach (char c in value)
 			{
 				switch (c)
@@ -228,7 +229,9 @@ namespace WebService
 					case '\n': writer.Write("\\n"); break;
 					case '\r': writer.Write("\\r"); break;
 					case '\t': writer.Write("\\t"); break;
-					default: writer.Write(c); break;
+					default:
+						if (c < ' ') writer.Write("\\u" + ((int)c).ToString("x4")); else writer.Write(c);
+						break;
 				}
 			}
 		}
@@ -347,6 +350,8 @@ namespace WebService
 
 	public class ErrorLog
 	{
+		private static readonly object fileLock = new object();
+
 		/// <summary>
 		/// The text starts with a blank line and a local timestamp line, followed by the
 		/// exception's ToString output. No trailing newline is added, unlike WriteLine.
@@ -391,7 +396,7 @@ namespace WebService
 			// read at each write. Entries logged around midnight can therefore split across two
 			// files.
 			var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, logFileName);
-			File.AppendAllText(path, value);//檔案不存在時會建立新檔案
+			lock (fileLock) File.AppendAllText(path, value);//檔案不存在時會建立新檔案
 		}
 
 		public static void WriteLine(string value)
@@ -427,7 +432,15 @@ namespace WebService
 		{
 			// GetValue returns the raw field, which is DBNull.Value rather than null for an SQL
 			// NULL.
-			int ordinal = dataReader.GetOrdinal(columnName);
+			int ordinal;
+			try
+			{
+				ordinal = dataReader.GetOrdinal(columnName);
+			}
+			catch (IndexOutOfRangeException)
+			{
+				ordinal = -1;
+			}
 			if (ordinal == -1)
 				return null;
 			else
