@@ -1,7 +1,7 @@
 /*
  * Returns an instance of a stored-procedure class found by library name and class name, caching
- * both the loaded library and the instance. A cache hit is reset and reused. On a miss, the
- * library is located under bin\StoredProcedures and loaded from its bytes.
+ * the loaded library and, for each thread, the instance. A cache hit is reset and reused. On a
+ * miss, the library is located under bin\StoredProcedures and loaded from its bytes.
  */
 using QADatabaseShared;
 using System;
@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
@@ -19,7 +21,7 @@ namespace WebService
 	internal class StoredProcedureLoader: IStoredProcedureLoader
 	{
 		private Dictionary<string, Assembly> cacheAssembly = new Dictionary<string, Assembly>();
-		private Dictionary<string, StoredProcedure> cacheProcedure = new Dictionary<string, StoredProcedure>();
+		private ThreadLocal<Dictionary<string, StoredProcedure>> cacheProcedure = new ThreadLocal<Dictionary<string, StoredProcedure>>(() => new Dictionary<string, StoredProcedure>());
 
 		public static IStoredProcedureLoader Instance { get; internal set; } = new StoredProcedureLoader();
 
@@ -29,10 +31,10 @@ namespace WebService
 			// Both names are upper-cased, so "Rpt"/"Run" and "RPT"/"run" share the key RPT..RUN.
 			string key = assemblyName.ToUpper() + ".." + procedureName.ToUpper();
 
-			if (cacheProcedure.TryGetValue(key, out procedure))
+			if (cacheProcedure.Value.TryGetValue(key, out procedure))
 			{
-				// Every caller gets the same cached instance, so its fields are reset before each
-				// reuse.
+				// Each thread has its own instances, so requests running at once never share one;
+				// the fields are reset before each reuse.
 				procedure.ResetFields();
 				return procedure;
 			}
@@ -46,10 +48,11 @@ namespace WebService
 				var type = types.Where(t => t.Name.ToUpper() == procedureName.ToUpper()).FirstOrDefault();
 				if (type == null) return null;
 				procedure = assembly.CreateInstance(type.FullName) as StoredProcedure;
-				cacheProcedure.Add(key, procedure);
+				if (procedure != null) cacheProcedure.Value.Add(key, procedure);
 				return procedure;
 			}
 		}
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private Assembly LoadAssembly(string assemblyName)
 		{
 			Assembly assembly = null;

@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using WebService;
 using Xunit;
 
@@ -36,9 +37,10 @@ public class ServiceFixture : IDisposable
 		StandIn.Procedure("QA_API", "ws_ApiArray", "SELECT 'array' AS ResultType; SELECT Path FROM API_Route WHERE Path LIKE 'v/a%' ORDER BY Path;");
 		StandIn.Procedure("QA_API", "ws_ApiValues", "SELECT 'value_array' AS ResultType; SELECT 'x' UNION ALL SELECT 'y';");
 		StandIn.Procedure("QA_API", "ws_ApiEmpty", "SELECT 'object' AS ResultType WHERE 0;");
+		StandIn.Procedure("QA_API", "ws_ApiHyphen", "SELECT 'object' AS ResultType; SELECT @the_id AS Id;");
 		StandIn.Procedure("Reports", "rep_Test_Data", "SELECT @Name AS Name, 2 AS Qty;");
 		StandIn.Sql("DELETE FROM API_Route WHERE Path LIKE 'v/%'; INSERT INTO API_Route (Path, DataProc, Params, Method, LogResponse) VALUES " +
-			"('v/object', 'ws_ApiObject', 'id', 'GET', 1), ('v/array', 'ws_ApiArray', '', 'GET', 1), ('v/values', 'ws_ApiValues', '', 'GET', 1), ('v/empty', 'ws_ApiEmpty', '', 'GET', 0)");
+			"('v/object', 'ws_ApiObject', 'id', 'GET', 1), ('v/array', 'ws_ApiArray', '', 'GET', 1), ('v/values', 'ws_ApiValues', '', 'GET', 1), ('v/empty', 'ws_ApiEmpty', '', 'GET', 0), ('hyphen', 'ws_ApiHyphen', 'the-id', 'GET', 0)");
 
 		// Rows the background tasks read at their first pass.
 		var hello = Encoding.UTF8.GetBytes("hello from the database");
@@ -140,8 +142,9 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 	[Fact]
 	public void JsonAnswersTheDataBufferForm()
 	{
-		var ds = Json("Application", "ws_Echo", "{\"Text\":\"json\"}");
+		var ds = Json("Application", "ws_Echo", "{\"Text\":\"json\",\"SessionID\":\"PICKED\"}");
 		Assert.Equal("json", ds.FirstRow().Item("Text"));
+		Assert.True(Guid.TryParse(ds.FirstRow().Item("SessionID"), out _));
 		Assert.Equal(42, ds.FirstRow()["Number"]);
 	}
 
@@ -151,6 +154,12 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 		var row = Json("Plugins", "ws_RouteCount", "{\"Prefix\":\"v/\"}").FirstRow();
 		Assert.Equal(104, row["Count"]);
 		Assert.False(string.IsNullOrEmpty(row.Item("SessionID")));
+
+		// Two requests at once each run with their own parameters.
+		var slow = Task.Run(() => Json("Plugins", "ws_RouteCount", "{\"Prefix\":\"v/\",\"Delay\":\"2000\"}"));
+		Thread.Sleep(700);
+		Assert.Equal(100, Json("Plugins", "ws_RouteCount", "{\"Prefix\":\"none/\"}").FirstRow()["Count"]);
+		Assert.Equal(104, slow.Result.FirstRow()["Count"]);
 	}
 
 	[Fact]
@@ -159,6 +168,8 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 		Assert.Equal("{\"Id\":\"7\",\"Nested\":[{\"V\":\"1\"},{\"V\":\"2\"}]}", Get("api/v1/v/object?id=7"));
 		Assert.Equal("[{\"Path\":\"v/array\"}]", Get("api/v1/v/array"));
 		Assert.Equal("", Get("api/v1/v/unknown"));
+		Assert.Equal("{\"Id\":\"9\"}", Get("api/v1/hyphen?the-id=9"));
+		Assert.Equal(0, StandIn.Sql("SELECT COUNT(*) FROM API_RequestLog WHERE Route = 'v/array' AND Params <> ''").Rows[0][0]);
 		var log = StandIn.Sql("SELECT DataProc, Params, Response FROM API_RequestLog WHERE Route = 'v/object' AND Params = 'id=7'").Rows[0];
 		Assert.Equal("ws_ApiObject", log["DataProc"]);
 		Assert.Contains("Nested", log["Response"].ToString());
@@ -171,7 +182,8 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 		Assert.Equal("[{\"Path\":\"v/array\"}]", Get("api/v2/v/array"));
 		Assert.Equal("[\"x\",\"y\"]", Get("api/v2/v/values"));
 		Assert.Equal("{}", Get("api/v2/v/empty"));
-		Assert.Equal(HttpStatusCode.InternalServerError, Client.GetAsync(Url + "api/v2/v/unknown").Result.StatusCode);
+		Assert.Equal("", Get("api/v2/v/unknown"));
+		Assert.Equal(0, StandIn.Sql("SELECT COUNT(*) FROM API_RequestLog WHERE Route = 'v/array' AND Params <> ''").Rows[0][0]);
 		Assert.Equal(1, StandIn.Sql("SELECT COUNT(*) FROM API_RequestLog WHERE Route = 'v/object' AND Params = 'id=8'").Rows[0][0]);
 		Assert.Equal(0, StandIn.Sql("SELECT COUNT(*) FROM API_RequestLog WHERE Route = 'v/empty'").Rows[0][0]);
 	}

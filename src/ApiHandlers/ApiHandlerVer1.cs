@@ -36,13 +36,13 @@ namespace WebService.ApiHandlers
                 {
                     apiDataProc = clientRow.Item("DataProc") ?? "";
                     apiMethod = clientRow.Item("Method") ?? "";
-                    var pnames = (clientRow.Item("Params") ?? "").Split(',');
+                    var pnames = (clientRow.Item("Params") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     // Get Parameters from input.
                     foreach (var p in pnames)
                     {
                         var pn = p.Replace("-", "_");
-                        var pv = getParamValue(pn);
+                        var pv = getParamValue(p);
                         paramValues.Add(pn, pv);
                     }
                     

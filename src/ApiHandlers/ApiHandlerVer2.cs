@@ -29,6 +29,8 @@ namespace WebService.ApiHandlers
             };
 
             FetchRoutingInformation(c);
+            // A path with no route has no procedure to run: it answers empty, as in version 1.
+            if (c.RouteProcName == "") return;
             ProcessApiRequest(c);
         }
 
@@ -43,7 +45,7 @@ namespace WebService.ApiHandlers
                 if (reader.Read())
                 {
                     dataProc = ConvertSafe.ToString(reader.GetFieldValue("DataProc"));
-                    var paramsValues = ConvertSafe.ToString(reader.GetFieldValue("Params")).Split(',');
+                    var paramsValues = ConvertSafe.ToString(reader.GetFieldValue("Params")).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     logResponse = ConvertSafe.ToBoolean(reader.GetFieldValue("LogResponse"));
 
                     foreach (var param in paramsValues)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace WebService.RateLimiting
 {
@@ -43,6 +44,9 @@ namespace WebService.RateLimiting
             {
                 if (!_clientRequests.ContainsKey(clientIp))
                 {
+                    // Clients with no request inside the time window are dropped.
+                    foreach (var client in _clientRequests.Where(c => c.Value.All(x => x < DateTime.UtcNow - this._rateLimitConfig.TimeWindow)).ToList())
+                        _clientRequests.Remove(client.Key);
                     _clientRequests[clientIp] = new List<DateTime>();
                 }
 

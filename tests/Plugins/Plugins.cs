@@ -15,9 +15,11 @@ namespace TestPlugins
 	{
 		public string Prefix;
 		public int Add = 100;
+		public int Delay;
 
 		public override DataSet Execute(StoredProcedureContext context)
 		{
+			System.Threading.Thread.Sleep(Delay);
 			int count = context.Connection.Execute<int>("SELECT COUNT(*) FROM QA_API..API_Route WHERE Path LIKE @prefix", new DataParameter("prefix", Prefix + "%"));
 			var table = new DataTable("Result");
 			table.Columns.Add("Count", typeof(int));
