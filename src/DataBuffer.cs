@@ -191,7 +191,11 @@ namespace WebService
 
                     Type type = Type.GetType(typeName);
 
-                    table.Columns.Add(name, type);
+                    // A name taken by an earlier column, as in a join, gets a number, as DataAdapter.Fill does.
+                    string columnName = name;
+                    for (int number = 1; table.Columns.Contains(columnName); number++) columnName = name + number;
+
+                    table.Columns.Add(columnName, type);
 
                     if (type.Name == typeof(string).Name) readValues[ordinal] = ReadValue_String;
                     if (type.Name == typeof(DateTime).Name) readValues[ordinal] = ReadValue_DateTime;
@@ -331,7 +335,7 @@ namespace WebService
             var isnull = reader.ReadByte();
             if (isnull == 1) return null;
 
-            return TimeSpan.FromMilliseconds(reader.ReadDouble());
+            return TimeSpan.FromTicks((long)Math.Round(reader.ReadDouble() * TimeSpan.TicksPerMillisecond));
         }
 
         private static void WriteValue_String(BinaryWriter writer, object value)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using DataModels;
 using ServerShared.DataAccess;
@@ -107,6 +108,21 @@ public class DatabaseTests
 		var file = DBReports.GetFiles().Single(f => f.Name == "db-test.dll");
 		Assert.Equal(3, file.Size);
 		Assert.Equal(new byte[] { 1, 2, 3 }, DBReports.GetFileContent(file));
-		Assert.Equal(new[] { "a.dll" }, DBFileSystem.GetFiles("Applications\\%\\Stored Procedures\\%.dll").Select(f => f.Name));
+		var files = DBFileSystem.GetFiles("Applications\\%\\Stored Procedures\\%.dll");
+		Assert.Equal(new[] { "a.dll" }, files.Select(f => f.Name));
+		Assert.Empty(DBFileSystem.GetFileContent(files[0]));
+	}
+
+	[Fact]
+	public void DataBufferReadsBackColumnsThatShareAName()
+	{
+		using (var connection = new SqlConnection(StandIn.ConnectionString))
+		using (var command = new SqlCommand("SELECT 1 AS Id, 2 AS Id", connection))
+		{
+			connection.Open();
+			var table = DataBuffer.ArrayToDataSet(DataBuffer.DataReaderToArray(command.ExecuteReader())).Tables[0];
+			Assert.Equal(new[] { "Id", "Id1" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+			Assert.Equal(new object[] { 1, 2 }, table.Rows[0].ItemArray);
+		}
 	}
 }

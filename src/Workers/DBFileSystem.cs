@@ -41,11 +41,11 @@ namespace WebService.Workers
             using (var db = new DataConnection("System.Data.SqlClient", connectionString))
             {
                 // Content is looked up by the entity's EntityID, so no other field of file is
-                // used.
+                // used. An entity with no content row has empty content.
                 var fileInfo = db.GetTable<Application_FileSystem_EntityContent>()
                     .Where(fs => fs.EntityID == file.EntityID)
                     .FirstOrDefault();
-                string data = fileInfo.Data;
+                string data = fileInfo?.Data ?? "";
                 byte[] bytes = Convert.FromBase64String(data);
                 return bytes;
             };

@@ -15,6 +15,7 @@ namespace WebService.Workers.Tasks
     class RunReport : WorkItem
     {
         private static bool Running = false;
+        private static readonly object RunningLock = new object();
 
         public override void Run()
         {
@@ -33,8 +34,11 @@ namespace WebService.Workers.Tasks
 
         private void RunThread()
         {
-            if (Running == true) return;
-            Running = true;
+            lock (RunningLock)
+            {
+                if (Running == true) return;
+                Running = true;
+            }
 
             try
             {
@@ -115,9 +119,8 @@ namespace WebService.Workers.Tasks
             catch (Exception ex)
             {
                 ErrorLog.WriteLine(ex);
+                throw;
             }
-
-            return null;
         }
 
         private void ReportOutput(ReportQueue taskInfo, string fileData, string extension)
