@@ -7,6 +7,6 @@ namespace WebService
         string GetCategory();
         string GetCommand();
 
-        Dictionary<string, object> GetParameteres(string sessionID);
+        Dictionary<string, object> GetParameters(string sessionID);
     }
 }

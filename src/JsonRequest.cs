@@ -21,16 +21,16 @@ namespace WebService
             return this.Command ?? "";
         }
 
-        public Dictionary<string, object> GetParameteres(string sessionID)
+        public Dictionary<string, object> GetParameters(string sessionID)
         {
             string procedureName = this.GetCommand();
-            var parameteres = this.Parameters;
+            var parameters = this.Parameters;
 
             var parameterValues = new Dictionary<string, object>();
 
-            if (parameteres != null)
+            if (parameters != null)
             {
-                foreach (var parameter in parameteres)
+                foreach (var parameter in parameters)
                 {
                     string parameterName = Misc.SafeSqlName(parameter.Key);
                     object value = ParseParameterValue(parameter.Value);

@@ -191,7 +191,7 @@ namespace WebService
 		{
 			string category = query.GetCategory();
 			string command = query.GetCommand();
-			var arguments = query.GetParameteres(sessionID);
+			var arguments = query.GetParameters(sessionID);
 
 			using (var currentObject = new StoredProcedureContext(connection))
 			{
@@ -227,7 +227,7 @@ namespace WebService
 
 		private void SqlCommandSetParameters(SqlCommand cmd, IDataRequest query, string sessionID)
 		{
-			var parameters_values = query.GetParameteres(sessionID);
+			var parameters_values = query.GetParameters(sessionID);
 
 			foreach (var item in parameters_values)
 			{

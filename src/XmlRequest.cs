@@ -104,17 +104,17 @@ namespace WebService {
             return "";
         }
 
-        public Dictionary<string, object> GetParameteres(string sessionID)
+        public Dictionary<string, object> GetParameters(string sessionID)
         {
             string procedureName = this.GetCommand();
 
-            var parameteres = this["Parameters"];
+            var parameters = this["Parameters"];
 
             var parameterValues = new Dictionary<string, object>();
 
-            if (parameteres != null)
+            if (parameters != null)
             {
-                foreach (var parameter in parameteres)
+                foreach (var parameter in parameters)
                 {
                     string name = parameter.Name;
                     string type = parameter.Type.ToLower();

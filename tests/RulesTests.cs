@@ -78,7 +78,7 @@ public class RulesTests
 		Assert.Equal(2, parsed.Count);
 		Assert.Equal("Application", parsed[0].GetCategory());
 		Assert.Equal("ws_Save", parsed[0].GetCommand());
-		var first = parsed[0].GetParameteres("S1");
+		var first = parsed[0].GetParameters("S1");
 		Assert.Equal("x<&>'", first["Text"]);
 		Assert.Null(first["Nothing"]);
 		Assert.Equal(new byte[] { 1, 2, 3 }, first["Bytes"]);
@@ -86,12 +86,12 @@ public class RulesTests
 		Assert.Equal("1.5", first["Amount"]);
 		Assert.Equal("1", first["Flag"]);
 		Assert.Equal("S1", first["SessionID"]);
-		var second = parsed[1].GetParameteres("S1");
+		var second = parsed[1].GetParameters("S1");
 		Assert.Equal("5", second["Id"]);
 		Assert.False(second.ContainsKey("SessionID"));
 
 		var nulls = XmlRequestCollection.FromXml("<Requests><Request><Parameters><Item Name=\"Data\" Type=\"Byte[]\" IsNull=\"true\" />" +
-			"<Item Name=\"Items\" Type=\"DataTable\" IsNull=\"true\" IsTable=\"true\" /></Parameters></Request></Requests>")[0].GetParameteres("S1");
+			"<Item Name=\"Items\" Type=\"DataTable\" IsNull=\"true\" IsTable=\"true\" /></Parameters></Request></Requests>")[0].GetParameters("S1");
 		Assert.Null(nulls["Data"]);
 		Assert.Null(nulls["Items"]);
 	}
@@ -115,7 +115,7 @@ public class RulesTests
 			}
 		};
 
-		var parameters = request.GetParameteres("S1");
+		var parameters = request.GetParameters("S1");
 
 		Assert.Null(parameters["Null"]);
 		Assert.Equal(new byte[] { 9, 8 }, parameters["Bytes"]);
@@ -125,7 +125,7 @@ public class RulesTests
 
 		// A table value holding anything but a DataTable is refused, not built.
 		request.Parameters = new Dictionary<string, string> { { "Table", "### table ###" + Convert.ToBase64String(Serializer.ToBinary(new List<string> { "x" })) } };
-		Assert.Throws<SerializationException>(() => request.GetParameteres("S1"));
+		Assert.Throws<SerializationException>(() => request.GetParameters("S1"));
 	}
 
 	[Fact]
