@@ -213,9 +213,9 @@ namespace WebService
                     if (readValues[ordinal] == null) throw new NotSupportedException();
                 }
 
-                var isEOF = br.ReadByte();
+                var hasRow = br.ReadByte();
 
-                while (isEOF == 1)
+                while (hasRow == 1)
                 {
                     DataRow dr = table.NewRow();
 
@@ -231,7 +231,7 @@ namespace WebService
 
                     table.Rows.Add(dr);
 
-                    isEOF = br.ReadByte();
+                    hasRow = br.ReadByte();
                 }
             }
 

@@ -294,18 +294,18 @@ namespace WebService
 		private string ConvertToString(object value)
 		{
 
-			CultureInfo leDefaultCulture = new CultureInfo("en-US");
+			CultureInfo culture = new CultureInfo("en-US");
 
-			if (value is DateTime) return ((DateTime) value).ToString(leDefaultCulture);
-			if (value is decimal) return ((decimal) value).ToString(leDefaultCulture);
-			if (value is double) return ((double) value).ToString(leDefaultCulture);
-			if (value is short) return ((short) value).ToString(leDefaultCulture);
-			if (value is int) return ((int) value).ToString(leDefaultCulture);
-			if (value is long) return ((long) value).ToString(leDefaultCulture);
-			if (value is float) return ((float) value).ToString(leDefaultCulture);
-			if (value is ushort) return ((ushort) value).ToString(leDefaultCulture);
-			if (value is uint) return ((uint) value).ToString(leDefaultCulture);
-			if (value is ulong) return ((ulong) value).ToString(leDefaultCulture);
+			if (value is DateTime) return ((DateTime) value).ToString(culture);
+			if (value is decimal) return ((decimal) value).ToString(culture);
+			if (value is double) return ((double) value).ToString(culture);
+			if (value is short) return ((short) value).ToString(culture);
+			if (value is int) return ((int) value).ToString(culture);
+			if (value is long) return ((long) value).ToString(culture);
+			if (value is float) return ((float) value).ToString(culture);
+			if (value is ushort) return ((ushort) value).ToString(culture);
+			if (value is uint) return ((uint) value).ToString(culture);
+			if (value is ulong) return ((ulong) value).ToString(culture);
 
 			if (value is bool) return ((bool) value) ? "1" : "0";
 

@@ -31,12 +31,12 @@ namespace WebService.ApiHandlers
 
 
                 DataSet ds = db.Execute("QA_API", "sp_API_Route_Get", new { path });
-                var clientRow = ds.FirstRow();
-                if (clientRow != null)
+                var routeRow = ds.FirstRow();
+                if (routeRow != null)
                 {
-                    apiDataProc = clientRow.Item("DataProc") ?? "";
-                    apiMethod = clientRow.Item("Method") ?? "";
-                    var pnames = (clientRow.Item("Params") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    apiDataProc = routeRow.Item("DataProc") ?? "";
+                    apiMethod = routeRow.Item("Method") ?? "";
+                    var pnames = (routeRow.Item("Params") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     // Get Parameters from input.
                     foreach (var p in pnames)

@@ -45,10 +45,10 @@ namespace WebService.ApiHandlers
                 if (reader.Read())
                 {
                     dataProc = ConvertSafe.ToString(reader.GetFieldValue("DataProc"));
-                    var paramsValues = ConvertSafe.ToString(reader.GetFieldValue("Params")).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    var paramNames = ConvertSafe.ToString(reader.GetFieldValue("Params")).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     logResponse = ConvertSafe.ToBoolean(reader.GetFieldValue("LogResponse"));
 
-                    foreach (var param in paramsValues)
+                    foreach (var param in paramNames)
                     {
                         // Convert parameter names with '-' (hyphen) into '_' (underscore) since
                         // some databases may not accepte a '-' in parameter names.
@@ -267,14 +267,14 @@ namespace WebService.ApiHandlers
             if (context.LogResponse)
             {
                 var paramList = context.RouteParameters;
-                var paramName = String.Join("&", paramList.Select(v => v.Key + "=" + v.Value));
+                var paramString = String.Join("&", paramList.Select(v => v.Key + "=" + v.Value));
 
                 ExecuteStoredProcedure(context, "sp_API_RequestLog_Insert", new Dictionary<string, string>
                 {
                     { "Route", context.Path},
                     { "DataProc", context.RouteProcName},
-                    { "Params", paramName},
-                    { "Request", paramName},
+                    { "Params", paramString},
+                    { "Request", paramString},
                     { "Response", responseString},
                 }, (reader) => { });
             }

@@ -41,16 +41,16 @@ namespace WebService.Workers.Tasks
 
             Debug.Write(string.Format("Processing BackgroundWorker Seq:{0} ...", queue.Seq));
 
-            // Create the Report.
+            // Create the Background Worker.
             try
             {
-                var report = CacheBWorkerInstance.Load(queue.BackgroundWorkerFileName, queue.BackgroundWorkerTypeName);
+                var worker = CacheBWorkerInstance.Load(queue.BackgroundWorkerFileName, queue.BackgroundWorkerTypeName);
 
                 var connectionString = WebConfigurationManager.ConnectionStrings["DB"].ConnectionString;
                 var dataServices = new BackgroundWorkerDataServices(connectionString, queue.SessionID);
                 var inputs = JsonSerializer.Deserialize<Dictionary<string, object>>(queue.BackgroundWorkerParams);
-                report.Initialize(dataServices, inputs);
-                report.Process();
+                worker.Initialize(dataServices, inputs);
+                worker.Process();
             }
             catch (Exception ex)
             {
@@ -60,7 +60,7 @@ namespace WebService.Workers.Tasks
                 return;
             }
 
-            // Update the Report Queue Status.
+            // Update the Background Worker Queue Status.
             WorkerComplete(queue, "Complete");
 
             Debug.WriteLine("Complete");

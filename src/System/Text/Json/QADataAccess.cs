@@ -286,7 +286,7 @@ namespace WebService
 			// 工作階段識別碼:參考會話狀態
 			string sessionID = GetSessionID(context);
 			// 解析與驗證指令邏輯
-			IEnumerable<IDataRequest> dataRequestKit = ParseRequestBody(body);
+			IEnumerable<IDataRequest> dataRequests = ParseRequestBody(body);
 			// ParseRequestBody runs before this try, so an exception it throws escapes
 			// ProcessRequest. If it returns a lazy sequence, though, errors raised while Execute
 			// enumerates it land in the catch below.
@@ -295,7 +295,7 @@ namespace WebService
 				using (var qaDataConnection = new QADataConnection(connectionString))
 				{
 					// 依序執行指定指令
-					DataSet dataSet = qaDataConnection.Execute(dataRequestKit, sessionID);
+					DataSet dataSet = qaDataConnection.Execute(dataRequests, sessionID);
 					// 附加到結果歸檔裡
 					resultSet.Add(dataSet);
 				}
