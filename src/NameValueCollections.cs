@@ -91,12 +91,12 @@ namespace WebService
 
         public IEnumerator<NameValuePair> GetEnumerator()
         {
-            return (IEnumerator<NameValuePair>)items.GetEnumerator();
+            return items.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)items.GetEnumerator();
+            return items.GetEnumerator();
         }
     }
 

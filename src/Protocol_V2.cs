@@ -67,10 +67,7 @@ namespace WebService
 					{
 						var table = dataSet.Tables.Add();
 
-						{
-							var tableName = reader.ReadString();
-							table.TableName = tableName;
-						}
+						table.TableName = reader.ReadString();
 
 						int fieldCount = reader.ReadInt32();
 						var deserializers = new FieldDeserialize[fieldCount];

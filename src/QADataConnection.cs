@@ -286,9 +286,7 @@ namespace WebService
 				}
 			}
 
-			var results = Execute(new JsonRequest[] { item }, null);
-
-			return results;
+			return Execute(new JsonRequest[] { item }, null);
 		}
 
 		private string ConvertToString(object value)

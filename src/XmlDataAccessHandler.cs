@@ -12,8 +12,7 @@ namespace WebService
     {
         protected override IEnumerable<IDataRequest> ParseRequestBody(string body)
         {
-            var requests = XmlRequestCollection.FromXml(body);
-            return requests;
+            return XmlRequestCollection.FromXml(body);
         }
 
         protected override void ResponseWriteResult(HttpContext context, IList<DataSet> resultSet)

@@ -6,7 +6,7 @@
  * and each property's name serves as its column name because no Column attribute gives a Name.
  * FileSystem_EntityContent uses EntityID as its whole primary key, so there is at most one content
  * row per EntityID. ReportInstaller is keyed on Path and Name together, so the same Name may
- * appear under different paths. Length 2147483647 is int.MaxValue, which these mappings use for
+ * appear under different paths. Length int.MaxValue is what these mappings use for
  * every nvarchar(MAX) column.
  */
 using System;
@@ -44,7 +44,7 @@ namespace DataModels
 		/// <summary>
 		/// 檔案內容
 		/// </summary>
-		[Column      (Length=2147483647), Nullable] public string    FileData        { get; set; } // nvarchar(MAX)
+		[Column      (Length=int.MaxValue), Nullable] public string    FileData        { get; set; } // nvarchar(MAX)
 		/// <summary>
 		/// 建立日期
 		/// </summary>
@@ -134,7 +134,7 @@ namespace DataModels
 		/// <summary>
 		/// 檔案內容
 		/// </summary>
-		[Column      (Length=2147483647), Nullable] public string   Data       { get; set; } // nvarchar(MAX)
+		[Column      (Length=int.MaxValue), Nullable] public string   Data       { get; set; } // nvarchar(MAX)
 		/// <summary>
 		/// 建立日期
 		/// </summary>
@@ -182,7 +182,7 @@ namespace DataModels
 		/// <summary>
 		/// 資料
 		/// </summary>
-		[Column      (Length=2147483647), Nullable] public string Data          { get; set; } // nvarchar(MAX)
+		[Column      (Length=int.MaxValue), Nullable] public string Data          { get; set; } // nvarchar(MAX)
 		/// <summary>
 		/// 上傳路徑
 		/// </summary>
@@ -256,7 +256,7 @@ namespace DataModels
 		/// <summary>
 		/// ReportParamaterSample
 		/// </summary>
-		[Column      (Length=2147483647), Nullable] public string  ReportParamaterSample { get; set; } // nvarchar(MAX)
+		[Column      (Length=int.MaxValue), Nullable] public string  ReportParamaterSample { get; set; } // nvarchar(MAX)
 		/// <summary>
 		/// IsScreen
 		/// </summary>
@@ -286,7 +286,7 @@ namespace DataModels
 		/// <summary>
 		/// Settings is nvarchar(MAX), so the text has no fixed cap in this mapping.
 		/// </summary>
-		[Column      (Length=2147483647), Nullable] public string  Settings              { get; set; } // nvarchar(MAX)
+		[Column      (Length=int.MaxValue), Nullable] public string  Settings              { get; set; } // nvarchar(MAX)
 		/// <summary>
 		/// 產出說明
 		/// </summary>

@@ -48,7 +48,7 @@ namespace WebService.Workers
                 string data = fileInfo?.Data ?? "";
                 byte[] bytes = Convert.FromBase64String(data);
                 return bytes;
-            };
+            }
         }
         public static IList<Application_FileSystem_Entity> GetFiles(string path)
         {

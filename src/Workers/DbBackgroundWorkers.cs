@@ -44,7 +44,7 @@ namespace WebService.Workers
                 string data = record.FileData;
                 byte[] bytes = Convert.FromBase64String(data);
                 return bytes;
-            };
+            }
         }
         public static IList<DBFileInfo> GetFiles()
         {

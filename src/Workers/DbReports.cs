@@ -42,7 +42,7 @@ namespace WebService.Workers
                 string data = record.Data;
                 byte[] bytes = Convert.FromBase64String(data);
                 return bytes;
-            };
+            }
         }
         public static IList<DBFileInfo> GetFiles()
         {

@@ -29,14 +29,11 @@ namespace WebService.Workers.Reports
                 typeName = typeName.Trim();
                 if (string.IsNullOrWhiteSpace(assemblyName)) return null;
                 if (string.IsNullOrWhiteSpace(typeName)) return null;
-                IReport result = null;
                 var a = CacheReportAssembly.Load(assemblyName);
                 if (a == null) return null;
                 // CreateInstance returns null for an unknown type name, and the as cast gives null
                 // for a type that does not implement IReport; both cases end in a null result.
-                result = a.CreateInstance(typeName) as IReport;
-                if (result == null) return null;
-                return result;
+                return a.CreateInstance(typeName) as IReport;
             }
             catch (Exception ex)
             {

@@ -55,7 +55,7 @@ namespace WebService.Workers.Tasks
         private void RunActual()
         {
             // Get the Queue Item.
-            WebService.Workers.Reports.ReportQueue queue = WebService.Workers.Reports.ReportQueue.Pop();
+            ReportQueue queue = ReportQueue.Pop();
             if (queue == null) return;
 
             Debug.Write(string.Format("Processing Report Seq:{0} ...", queue.Seq));
@@ -79,7 +79,7 @@ namespace WebService.Workers.Tasks
             ServerShared.ReportResult reportResult;
             try
             {
-                report = WebService.Workers.Reports.CacheReportInstance.Load(queue.ReportProgID);
+                report = CacheReportInstance.Load(queue.ReportProgID);
                 reportResult = report.Generate(ds, queue.ReportType);
             }
             catch (Exception ex)
@@ -99,7 +99,7 @@ namespace WebService.Workers.Tasks
 
         }
 
-        private DataSet CreateData(WebService.Workers.Reports.ReportQueue taskInfo)
+        private DataSet CreateData(ReportQueue taskInfo)
         {
             try
             {
@@ -110,10 +110,7 @@ namespace WebService.Workers.Tasks
 
                     Dictionary<string, string> paramsDict = JsonSerializer.Deserialize<Dictionary<string, string>>(taskInfo.ReportParams);
 
-                    DataSet ds;
-                    ds = db.Execute("Reports", taskInfo.ReportDataProc, paramsDict);
-
-                    return ds;
+                    return db.Execute("Reports", taskInfo.ReportDataProc, paramsDict);
                 }
             }
             catch (Exception ex)

@@ -66,7 +66,7 @@ namespace WebService.Workers.Tasks
                     var modifiedFilesAll = Enumerable.Concat(modifiedFiles, modifiedFilesApplication).ToList();
 
                     // Update Files
-                    foreach (DataModels.Application_FileSystem_Entity file in modifiedFilesAll)
+                    foreach (Application_FileSystem_Entity file in modifiedFilesAll)
                     {
                         var localPath = GetLocalPath(file);
                         FileManager.UpdateFile(file, localPath, file.Size.GetValueOrDefault(), file.Hash, (f) => DBFileSystem.GetFileContent(f));
@@ -81,7 +81,7 @@ namespace WebService.Workers.Tasks
             }
         }
 
-        private static string GetLocalPath(DataModels.Application_FileSystem_Entity file)
+        private static string GetLocalPath(Application_FileSystem_Entity file)
         {
             var websitePath = HostingEnvironment.ApplicationPhysicalPath;            
             return Path.Combine(websitePath, "bin", "StoredProcedures", file.Name);

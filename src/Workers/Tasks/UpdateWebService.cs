@@ -64,7 +64,7 @@ namespace WebService.Workers.Tasks
                         var serverHashes = DBFileSystem.GetFiles("WebService");
                     
                         // Update Files
-                        foreach (DataModels.Application_FileSystem_Entity file in serverHashes)
+                        foreach (Application_FileSystem_Entity file in serverHashes)
                         {
                             var localPath = GetLocalPath(file);
 
@@ -85,7 +85,7 @@ namespace WebService.Workers.Tasks
             }
         }
 
-        private static string GetLocalPath(DataModels.Application_FileSystem_Entity file)
+        private static string GetLocalPath(Application_FileSystem_Entity file)
         {
             var websitePath = HostingEnvironment.ApplicationPhysicalPath;
             var subPath = file.Path.Substring("WebService\\".Length);

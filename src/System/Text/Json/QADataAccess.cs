@@ -265,8 +265,6 @@ namespace WebService
 		{
 			// 取得 SessionID
 			string session = CreateSession(context);
-			// 取得使用者 IP 位址
-			string userIP = context.Request.UserHostAddress;
 			// 傳回 SessionID
 			return session;
 		}
